@@ -32,12 +32,13 @@ public sealed class HttpPatchSource : IPatchSource, IDisposable
     public async Task<byte[]> GetSmallAsync(string key, int maxBytes, CancellationToken ct)
     {
         using var resp = await _http.GetAsync(Url(key, bust: true), HttpCompletionOption.ResponseHeadersRead, ct);
-        resp.EnsureSuccessStatusCode();
+        // net48's EnsureSuccessStatusCode carries no status code, so the 404 is raised with one.
+        if (!resp.IsSuccessStatusCode) throw new HttpRequestException($"{(int)resp.StatusCode} {key}") { StatusCode = resp.StatusCode };
         // A declared oversized length is rejected early; the loop below still enforces the cap
         // when no length is sent.
         if (resp.Content.Headers.ContentLength > maxBytes)
             throw new PatchSecurityException("응답이 너무 큽니다.");
-        await using var s = await resp.Content.ReadAsStreamAsync(ct);
+        using var s = await resp.Content.ReadAsStreamAsync(ct);
         using var ms = new MemoryStream();
         var buf = new byte[81920]; int n;
         while ((n = await s.ReadAsync(buf, ct)) > 0)
@@ -52,8 +53,9 @@ public sealed class HttpPatchSource : IPatchSource, IDisposable
     {
         // Objects are addressed by hash and cached as immutable, so no cache buster is added.
         using var resp = await _http.GetAsync(Url(key, bust: false), HttpCompletionOption.ResponseHeadersRead, ct);
-        resp.EnsureSuccessStatusCode();
-        await using var src = await resp.Content.ReadAsStreamAsync(ct);
+        // net48's EnsureSuccessStatusCode carries no status code, so the 404 is raised with one.
+        if (!resp.IsSuccessStatusCode) throw new HttpRequestException($"{(int)resp.StatusCode} {key}") { StatusCode = resp.StatusCode };
+        using var src = await resp.Content.ReadAsStreamAsync(ct);
         // CopyLimitedAsync is relied on to enforce expectedSize; the hash is checked by the
         // caller.
         await PatchIo.CopyLimitedAsync(src, destFile, expectedSize, onChunk, ct);
@@ -76,14 +78,14 @@ public sealed class FolderPatchSource : IPatchSource, IDisposable
         // Missing files raise the same 404 exception type as the HTTP source, so callers handle
         // both sources alike.
         if (!fi.Exists)
-            throw new HttpRequestException($"404 {key}", null, HttpStatusCode.NotFound);
+            throw new HttpRequestException($"404 {key}") { StatusCode = HttpStatusCode.NotFound };
         if (fi.Length > maxBytes) throw new PatchSecurityException("응답이 너무 큽니다.");
         return await File.ReadAllBytesAsync(fi.FullName, ct);
     }
 
     public async Task DownloadAsync(string key, string destFile, long expectedSize, Action<int>? onChunk, CancellationToken ct)
     {
-        await using var src = File.OpenRead(PathOf(key));
+        using var src = File.OpenRead(PathOf(key));
         await PatchIo.CopyLimitedAsync(src, destFile, expectedSize, onChunk, ct);
     }
 

@@ -149,7 +149,7 @@ public sealed class Patcher
             // This inner listing does not skip reparse points, unlike the recursive walk, so links
             // that the walk refuses to enter are still seen and reported.
             foreach (var e in d.EnumerateFileSystemInfos("*", new EnumerationOptions { IgnoreInaccessible = true,
-                          AttributesToSkip = FileAttributes.None }))
+                          AttributesToSkip = 0 }))
                 if (e.Attributes.HasFlag(FileAttributes.ReparsePoint))
                     yield return Path.GetRelativePath(installDir, e.FullName).Replace(Path.DirectorySeparatorChar, '/');
         }
