@@ -1,5 +1,6 @@
 // Stand-in for the .NET 5+ members that net48 lacks and the Polyfill package does not add:
-// HttpRequestException.StatusCode and Path.IsPathFullyQualified as C# 14 extension members.
+// HttpRequestException.StatusCode, Path.IsPathFullyQualified and, in the launcher,
+// FolderBrowserDialog.UseDescriptionForTitle, as C# 14 extension members.
 using System.Net;
 using System.Net.Http;
 
@@ -22,4 +23,12 @@ static class NetCompat
             || path.StartsWith(@"\\", StringComparison.Ordinal)
             || Path.DirectorySeparatorChar == '/' && path.StartsWith("/", StringComparison.Ordinal);
     }
+
+#if WINFORMS
+    extension(System.Windows.Forms.FolderBrowserDialog d)
+    {
+        /// <summary>net48's dialog has no such option: it shows the description inside.</summary>
+        public bool UseDescriptionForTitle { get => false; set { } }
+    }
+#endif
 }

@@ -455,7 +455,7 @@ public sealed class MainForm : Form
         if (!IsUsableInstallDir(dir))
         { MessageBox.Show(this, $"이 폴더에는 다른 파일이 들어 있습니다.\n비어 있는 폴더를 선택하세요.\n\n{dir}", Title, MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
 
-        try { Directory.CreateDirectory(dir); }
+        try { Directory.CreateDirectory(dir); File.WriteAllText(Path.Combine(dir, InstallMarker), ""); }
         catch (Exception ex) { MessageBox.Show(this, $"폴더를 만들 수 없습니다:\n{ex.Message}", Title, MessageBoxButtons.OK, MessageBoxIcon.Error); return; }
 
         _installDir = dir;
@@ -628,8 +628,12 @@ public sealed class MainForm : Form
         base.OnFormClosing(e);
     }
 
+    // Written by OnInstall into the folder it creates, so that a folder whose first install was
+    // cancelled is still this launcher's own.
+    private const string InstallMarker = ".yacha_install";
+
     private static bool IsManagedInstall(string dir) =>
-        File.Exists(Path.Combine(dir, ".yacha_release.json")) || File.Exists(Path.Combine(dir, ".yacha_install"));
+        File.Exists(Path.Combine(dir, Patcher.InstalledReleaseName)) || File.Exists(Path.Combine(dir, InstallMarker));
 
     /// <summary>A fixed install may be created if the folder doesn't exist, we
     /// manage it, or it is empty (never use a random non-empty folder).</summary>
