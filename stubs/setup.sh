@@ -8,12 +8,12 @@ cd "$(dirname "$0")"
 mkdir -p out/www && cd out
 grep -q ' patch.example$' /etc/hosts || echo '127.0.0.1 patch.example' >> /etc/hosts
 if [ ! -f ca.crt ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -keyout ca.key -out ca.crt -subj '/CN=AssetOnline Stand-in CA'
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -keyout ca.key -out ca.crt -subj '/CN=AssetOnline Stand-in CA' 2> /dev/null
 fi
 cp ca.crt /usr/local/share/ca-certificates/assetonline-stand-in-ca.crt
 update-ca-certificates > /dev/null
 issue() { # name subject extensions
-  openssl req -newkey rsa:2048 -nodes -keyout "$1.key" -out "$1.csr" -subj "$2"
+  openssl req -newkey rsa:2048 -nodes -keyout "$1.key" -out "$1.csr" -subj "$2" 2> /dev/null
   printf "$3" > "$1.ext"
   openssl x509 -req -in "$1.csr" -CA ca.crt -CAkey ca.key -CAcreateserial -days 825 -extfile "$1.ext" -out "$1.crt"
 }
