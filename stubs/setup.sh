@@ -7,8 +7,10 @@ set -e
 cd "$(dirname "$0")"
 mkdir -p out/www && cd out
 grep -q ' patch.example$' /etc/hosts || echo '127.0.0.1 patch.example' >> /etc/hosts
+# Each new CA gets a name of its own: Mono's store, which cert-sync fills, skips a CA whose name it
+# already holds.
 if [ ! -f ca.crt ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -keyout ca.key -out ca.crt -subj '/CN=AssetOnline Stand-in CA' 2> /dev/null
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -keyout ca.key -out ca.crt -subj "/CN=AssetOnline Stand-in CA $(date +%s)" 2> /dev/null
 fi
 cp ca.crt /usr/local/share/ca-certificates/assetonline-stand-in-ca.crt
 update-ca-certificates > /dev/null
