@@ -121,6 +121,8 @@ public sealed class FlowTests : IDisposable
     public void TheNextStartIsUpToDate()
     {
         Installed().Dispose();
+        // The release record alone marks the folder as this launcher's install.
+        File.Delete(Path.Combine(InstallDir, ".yacha_install"));
         Open().WaitFor("최신 버전입니다");
     }
 
@@ -235,10 +237,9 @@ public sealed class FlowTests : IDisposable
 
         using (var uninstall = Run(installed, "--uninstall", sandbox: false))
         {
-            Xdotool("search --sync --name \"^AssetOnline .\"");
-            Xdotool("key Return");
-            Xdotool("search --sync --name \"^AssetOnline$\"");
-            Xdotool("key Return");
+            // Yes to the question, then OK to the notice, each once its box has the focus.
+            Xdotool("search --sync --name \"^AssetOnline .\" sleep 1 key Return");
+            Xdotool("search --sync --name \"^AssetOnline$\" sleep 1 key Return");
             Assert.True(uninstall.WaitForExit(30000));
         }
         Assert.False(Directory.Exists(InstallDir));

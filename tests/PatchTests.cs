@@ -90,14 +90,14 @@ public sealed class PatchTests : IDisposable
     }
 
     [Theory]
-    [InlineData("Game.exeX")]   // same size, other hash
-    [InlineData("Game.exe11")]  // one byte too many
-    [InlineData("Game.ex")]     // one byte short
-    public async Task AnObjectThatDiffersFromTheManifestIsRefused(string content)
+    [InlineData("Game.exeX", "해시")]   // same size, other hash
+    [InlineData("Game.exe11", "크기")]  // one byte too many
+    [InlineData("Game.ex", "크기")]     // one byte short
+    public async Task AnObjectThatDiffersFromTheManifestIsRefused(string content, string reason)
     {
         var m = Publish(1, "Game.exe");
         File.WriteAllText(Path.Combine(Repo, RepoLayout.Object(m.Files["Game.exe"].Sha256)), content);
-        await Assert.ThrowsAsync<PatchSecurityException>(() => ApplyAsync(NewPatcher()));
+        Assert.Contains(reason, (await Assert.ThrowsAsync<PatchSecurityException>(() => ApplyAsync(NewPatcher()))).Message);
         Assert.Empty(Directory.GetFiles(Install, "*", SearchOption.AllDirectories));
     }
 
