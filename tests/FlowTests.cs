@@ -230,10 +230,11 @@ public sealed class FlowTests : IDisposable
         var registry = Path.Combine(_home, ".mono/registry/CurrentUser/software/microsoft/windows/currentversion/uninstall/assetonline/values.xml");
         using (var launcher = Run(LauncherExe, "", sandbox: false))
         {
-            Eventually(() => File.Exists(installed) && File.Exists(shortcut) && File.Exists(registry), "the launcher's install");
+            // The registry entry is written last, and its file may at first be only part written.
+            Eventually(() => File.Exists(shortcut) && File.Exists(registry)
+                             && File.ReadAllText(registry).Contains($"&quot;{installed}&quot; --uninstall"), "the launcher's install");
             launcher.Kill();
         }
-        Assert.Contains($"&quot;{installed}&quot; --uninstall", File.ReadAllText(registry));
 
         using (var uninstall = Run(installed, "--uninstall", sandbox: false))
         {
