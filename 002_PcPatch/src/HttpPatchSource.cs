@@ -32,7 +32,7 @@ public sealed class HttpPatchSource : IPatchSource, IDisposable
     public async Task<byte[]> GetSmallAsync(string key, int maxBytes, CancellationToken ct)
     {
         using var resp = await _http.GetAsync(Url(key, bust: true), HttpCompletionOption.ResponseHeadersRead, ct);
-        // net48's EnsureSuccessStatusCode carries no status code, so the 404 is raised with one.
+        // net48's EnsureSuccessStatusCode carries no status code, so a failure is raised with its own.
         if (!resp.IsSuccessStatusCode) throw new HttpRequestException($"{(int)resp.StatusCode} {key}") { StatusCode = resp.StatusCode };
         // A declared oversized length is rejected early; the loop below still enforces the cap
         // when no length is sent.
@@ -53,7 +53,7 @@ public sealed class HttpPatchSource : IPatchSource, IDisposable
     {
         // Objects are addressed by hash and cached as immutable, so no cache buster is added.
         using var resp = await _http.GetAsync(Url(key, bust: false), HttpCompletionOption.ResponseHeadersRead, ct);
-        // net48's EnsureSuccessStatusCode carries no status code, so the 404 is raised with one.
+        // net48's EnsureSuccessStatusCode carries no status code, so a failure is raised with its own.
         if (!resp.IsSuccessStatusCode) throw new HttpRequestException($"{(int)resp.StatusCode} {key}") { StatusCode = resp.StatusCode };
         using var src = await resp.Content.ReadAsStreamAsync(ct);
         // CopyLimitedAsync is relied on to enforce expectedSize; the hash is checked by the
