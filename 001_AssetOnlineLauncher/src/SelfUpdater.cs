@@ -22,8 +22,9 @@ public static class SelfUpdater
         var tmp = exe + ".new";
         try
         {
+            // The size is enforced by the download (PatchIo.CopyLimitedAsync); the hash is checked here.
             await source.DownloadAsync(RepoLayout.Object(entry.Sha256), tmp, entry.Size, null, ct);
-            if (new FileInfo(tmp).Length != entry.Size || ReleaseSigning.Sha256File(tmp) != entry.Sha256)
+            if (ReleaseSigning.Sha256File(tmp) != entry.Sha256)
                 throw new PatchSecurityException("받은 런처 파일이 서명된 목록과 다릅니다.");
             if (File.Exists(OldExe)) File.Delete(OldExe);
             File.Move(exe, OldExe);

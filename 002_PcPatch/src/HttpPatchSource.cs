@@ -32,8 +32,7 @@ public sealed class HttpPatchSource : IPatchSource, IDisposable
     public async Task<byte[]> GetSmallAsync(string key, int maxBytes, CancellationToken ct)
     {
         using var resp = await _http.GetAsync(Url(key, bust: true), HttpCompletionOption.ResponseHeadersRead, ct);
-        // net48's EnsureSuccessStatusCode carries no status code, so a failure is raised with its own.
-        if (!resp.IsSuccessStatusCode) throw new HttpRequestException($"{(int)resp.StatusCode} {key}") { StatusCode = resp.StatusCode };
+        EnsureSuccess(resp, key);
         // A declared oversized length is rejected early; the loop below still enforces the cap
         // when no length is sent.
         if (resp.Content.Headers.ContentLength > maxBytes)
@@ -53,12 +52,19 @@ public sealed class HttpPatchSource : IPatchSource, IDisposable
     {
         // Objects are addressed by hash and cached as immutable, so no cache buster is added.
         using var resp = await _http.GetAsync(Url(key, bust: false), HttpCompletionOption.ResponseHeadersRead, ct);
-        // net48's EnsureSuccessStatusCode carries no status code, so a failure is raised with its own.
-        if (!resp.IsSuccessStatusCode) throw new HttpRequestException($"{(int)resp.StatusCode} {key}") { StatusCode = resp.StatusCode };
+        EnsureSuccess(resp, key);
         using var src = await resp.Content.ReadAsStreamAsync(ct);
         // CopyLimitedAsync is relied on to enforce expectedSize; the hash is checked by the
         // caller.
         await PatchIo.CopyLimitedAsync(src, destFile, expectedSize, onChunk, ct);
+    }
+
+    /// <summary>net48's EnsureSuccessStatusCode carries no status code, so a failure is raised
+    /// with its own, which MainForm reads to tell a missing release.</summary>
+    private static void EnsureSuccess(HttpResponseMessage resp, string key)
+    {
+        if (!resp.IsSuccessStatusCode)
+            throw new HttpRequestException($"{(int)resp.StatusCode} {key}") { StatusCode = resp.StatusCode };
     }
 
     public void Dispose() => _http.Dispose();
