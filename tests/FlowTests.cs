@@ -72,12 +72,6 @@ public sealed class FlowTests : IDisposable
         return Process.Start(psi)!;
     }
 
-    private static void Eventually(Func<bool> condition, string what)
-    {
-        for (var sw = Stopwatch.StartNew(); !condition(); Thread.Sleep(200))
-            if (sw.Elapsed.TotalSeconds > 60) Assert.Fail("timed out waiting for " + what);
-    }
-
     [Fact]
     public void FirstRunWithNothingPublishedSaysSoThenRetryReachesTheFolderChoice()
     {
@@ -192,7 +186,7 @@ public sealed class FlowTests : IDisposable
         w.WaitFor("업데이트 완료");
         w.Click("_play");
         w.Exited();
-        Eventually(() => File.Exists(started), "the game's record");
+        Window.Eventually(() => File.Exists(started), () => "the game's record");
         Assert.StartsWith(InstallDir + "\n", File.ReadAllText(started));
 
         File.Delete(started);
@@ -231,8 +225,8 @@ public sealed class FlowTests : IDisposable
         using (var launcher = Run(LauncherExe, "", sandbox: false))
         {
             // The registry entry is written last, and its file may at first be only part written.
-            Eventually(() => File.Exists(shortcut) && File.Exists(registry)
-                             && File.ReadAllText(registry).Contains($"&quot;{installed}&quot; --uninstall"), "the launcher's install");
+            Window.Eventually(() => File.Exists(shortcut) && File.Exists(registry)
+                             && File.ReadAllText(registry).Contains($"&quot;{installed}&quot; --uninstall"), () => "the launcher's install");
             launcher.Kill();
         }
 
@@ -246,7 +240,7 @@ public sealed class FlowTests : IDisposable
         Assert.False(Directory.Exists(InstallDir));
         Assert.False(File.Exists(shortcut));
         Assert.False(File.Exists(registry));
-        Eventually(() => !Directory.Exists(Installer.AppDir), "the launcher's folder to go");
+        Window.Eventually(() => !Directory.Exists(Installer.AppDir), () => "the launcher's folder to go");
     }
 
     private static void Xdotool(string args)
@@ -266,7 +260,7 @@ public sealed class FlowTests : IDisposable
         using (var launcher = Run(Path.Combine(copy, Path.GetFileName(LauncherExe)), "--channel live", sandbox: true))
             Assert.True(launcher.WaitForExit(60000));
         Assert.Equal(File.ReadAllBytes(next), File.ReadAllBytes(Path.Combine(copy, Path.GetFileName(LauncherExe))));
-        Eventually(() => File.Exists(Path.Combine(copy, "started.txt")), "the new launcher");
+        Window.Eventually(() => File.Exists(Path.Combine(copy, "started.txt")), () => "the new launcher");
         Assert.EndsWith("\n--channel live\n", File.ReadAllText(Path.Combine(copy, "started.txt")));
     }
 }
@@ -312,11 +306,15 @@ public sealed class Window : IDisposable
     /// <summary>Clicks without waiting, since a click may open a modal message box.</summary>
     public void Click(string button) => Host.BeginInvoke(() => Get<Button>(button).PerformClick());
 
-    public void Until(Func<bool> condition, string what)
+    /// <summary>Polls for up to a minute.</summary>
+    public static void Eventually(Func<bool> condition, Func<string> what)
     {
-        for (var sw = Stopwatch.StartNew(); !On(condition); Thread.Sleep(100))
-            if (sw.Elapsed.TotalSeconds > 60) Assert.Fail($"timed out waiting for {what}; status: {On(() => Get<Label>("_status").Text)}");
+        for (var sw = Stopwatch.StartNew(); !condition(); Thread.Sleep(100))
+            if (sw.Elapsed.TotalSeconds > 60) Assert.Fail("timed out waiting for " + what());
     }
+
+    public void Until(Func<bool> condition, string what) =>
+        Eventually(() => On(condition), () => $"{what}; status: {On(() => Get<Label>("_status").Text)}");
 
     public void WaitFor(string status) =>
         Until(() => Get<Label>("_status") is { Visible: true } l && l.Text.Contains(status), status);
