@@ -77,9 +77,10 @@ public sealed class PatchTests : IDisposable
         Assert.Empty(p.VerifyInstall(p.LoadInstalled(Install)!, Install));
 
         File.WriteAllText(Path.Combine(Install, "data", "stray.exe"), "x");
-        Publish(2, "Game.exe", "data/a.pak");
+        // A key renamed only by letter case is one file on Windows, so it is not removed.
+        Publish(2, "Game.exe", "data/A.pak");
         var plan = p.BuildPlan((await p.FetchReleaseAsync(1, default)).Manifest, Install);
-        Assert.Equal(new[] { "Game.exe", "data/a.pak" }, plan.Download);
+        Assert.Equal(new[] { "Game.exe", "data/A.pak" }, plan.Download);
         Assert.Equal(new[] { "data/old.pak", "data/stray.exe" }, plan.Remove);
 
         await ApplyAsync(p, 1);

@@ -3,13 +3,15 @@ using System.Text.Json.Serialization;
 
 namespace AssetOnlineLauncher;
 
-/// <summary>What the launcher keeps between runs: the install folder and, per channel, the highest
-/// release sequence seen, which FetchReleaseAsync refuses to go below.</summary>
+/// <summary>What the launcher keeps between runs: the install folder, the desktop shortcut choice
+/// and, per channel, the highest release sequence seen, which FetchReleaseAsync refuses to go
+/// below.</summary>
 public sealed class LauncherState
 {
     private static string FilePath => Path.Combine(Installer.AppDir, "state.json");
 
     [JsonPropertyName("installDir")] public string? InstallDir { get; set; }
+    [JsonPropertyName("desktopShortcut")] public bool DesktopShortcut { get; set; } = true;
     [JsonPropertyName("sequences")] public Dictionary<string, long> Sequences { get; set; } = new();
 
     /// <summary>A missing or unreadable file gives an empty state.</summary>

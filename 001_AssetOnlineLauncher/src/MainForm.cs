@@ -295,6 +295,7 @@ public sealed class MainForm : Form
         if (state.InstallDir is not null && IsManagedInstall(state.InstallDir))
         {
             _installDir = state.InstallDir;
+            _desktopPref = state.DesktopShortcut;
             await CheckUpdatesAsync();
             return;
         }
@@ -461,8 +462,8 @@ public sealed class MainForm : Form
         _installDir = dir;
         var state = LauncherState.Load();
         state.InstallDir = dir;
+        state.DesktopShortcut = _desktopPref = _chkDesktop.Checked;
         state.Save();
-        _desktopPref = _chkDesktop.Checked;
         // The prefetched release is cleared so the download step fetches it again for the chosen
         // folder.
         _remote = null; // fresh fetch for the chosen folder

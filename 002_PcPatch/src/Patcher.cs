@@ -85,11 +85,11 @@ public sealed class Patcher
                 plan.Download.Add(rel);
         }
         // Case-insensitive so that two spellings of one file on Windows collapse into a single
-        // removal.
+        // removal, and a key the release only renames by letter case is not removed as well.
         var removeSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         if (installed != null)
             foreach (var rel in installed.Files.Keys)
-                if (!remote.Files.ContainsKey(rel) && File.Exists(SafePath.Resolve(installDir, rel)))
+                if (!remote.Files.Keys.Contains(rel, StringComparer.OrdinalIgnoreCase) && File.Exists(SafePath.Resolve(installDir, rel)))
                     removeSet.Add(rel);
         // Executables the release does not list are deleted even without an installed record, so a
         // dropped-in .exe or .dll cannot survive a patch.
@@ -240,7 +240,7 @@ public sealed class Patcher
         {
             var p = SafePath.Resolve(root, rel);
             EnsureNoReparsePoints(root, p);
-            TryDelete(p);
+            if (File.Exists(p)) File.Delete(p);
         }
         try { Directory.Delete(tmpDir, recursive: true); } catch { }
 
