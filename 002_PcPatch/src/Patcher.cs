@@ -87,9 +87,10 @@ public sealed class Patcher
         // Case-insensitive so that two spellings of one file on Windows collapse into a single
         // removal, and a key the release only renames by letter case is not removed as well.
         var removeSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var listed = new HashSet<string>(remote.Files.Keys, StringComparer.OrdinalIgnoreCase);
         if (installed != null)
             foreach (var rel in installed.Files.Keys)
-                if (!remote.Files.Keys.Contains(rel, StringComparer.OrdinalIgnoreCase) && File.Exists(SafePath.Resolve(installDir, rel)))
+                if (!listed.Contains(rel) && File.Exists(SafePath.Resolve(installDir, rel)))
                     removeSet.Add(rel);
         // Executables the release does not list are deleted even without an installed record, so a
         // dropped-in .exe or .dll cannot survive a patch.
