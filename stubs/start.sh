@@ -14,4 +14,4 @@ echo "sample data 2" > $sample/game/data/sound.pak
 convert -size 640x224 gradient:'#7a3a9a-#141520' -fill white -pointsize 36 -annotate +28+150 'AssetOnline  Season 1' $sample/banner.png
 mono stubs/Publisher/bin/Debug/net48/Publisher.exe stubs/out/www/yacha live 1.0.0 "$(date +%s)" $sample/game AssetOnline.exe --banner $sample/banner.png
 curl -s -o /dev/null https://patch.example/ || { python3 stubs/patch_server.py > stubs/out/server.log 2>&1 & sleep 1; }
-exec mono 001_AssetOnlineLauncher/bin/Debug/net48/AssetOnlineLauncher.exe "$@"
+exec mono AssetOnlineLauncher/bin/Debug/net48/AssetOnlineLauncher.exe "$@"
