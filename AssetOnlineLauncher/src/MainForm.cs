@@ -8,7 +8,7 @@ namespace AssetOnlineLauncher;
 public sealed class MainForm : Form
 {
     private readonly string[] _args;
-    private readonly PcPatch.IPatchSource _source;
+    private readonly IPatchSource _source;
     private readonly Patcher _patcher;
     private CancellationTokenSource? _cts;
 
@@ -63,7 +63,7 @@ public sealed class MainForm : Form
         Load += async (_, _) => await OnLoadedAsync();
     }
 
-    private PcPatch.IPatchSource CreateSource()
+    private IPatchSource CreateSource()
     {
         return new HttpPatchSource("https://patch.example/yacha");
     }
@@ -90,7 +90,7 @@ public sealed class MainForm : Form
         // If the icon can't be extracted, the window keeps the default icon.
         try { Icon = Icon.ExtractAssociatedIcon(Environment.ProcessPath!); } catch { }
 
-        // TOP| : image banner (filled async from the signed manifest) + title.
+        // Top: image banner (filled async from the signed manifest) + title.
         _banner = new BannerPanel(Title, "게임 런처 · 자동 업데이트") { Dock = DockStyle.Top, Height = 224 };
         Controls.Add(_banner);
 
@@ -188,7 +188,7 @@ public sealed class MainForm : Form
         _retry.Click += OnRetry;
         Controls.Add(_retry);
 
-        // BOTTOM|
+        // Bottom: the launcher version
         _foot.Dock = DockStyle.Bottom;
         _foot.Height = 24;
         _foot.TextAlign = ContentAlignment.MiddleRight;
@@ -435,8 +435,8 @@ public sealed class MainForm : Form
         // is usable, a name with the current date is returned without checking it.
         for (int i = 1; i < 10; i++)
         {
-            var ext = Path.Combine(parent, "AssetOnline" + (i == 1 ? "" : i.ToString()));
-            if (IsUsableInstallDir(ext)) return ext;
+            var candidate = Path.Combine(parent, "AssetOnline" + (i == 1 ? "" : i.ToString()));
+            if (IsUsableInstallDir(candidate)) return candidate;
         }
         return Path.Combine(parent, $"AssetOnline_{DateTime.Now:yyyyMMdd}");
     }
@@ -657,8 +657,7 @@ public sealed class MainForm : Form
     public static void RunUninstall()
     {
         var dir = LauncherState.Load().InstallDir;
-        var title = Title;
-        if (MessageBox.Show($"{title} 을(를) 제거하시겠습니까?\n\n설치 폴더: {dir ?? "(알 수 없음)"}\n\n이 폴더의 게임 파일이 모두 삭제됩니다.", $"{title} 제거", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
+        if (MessageBox.Show($"{Title} 을(를) 제거하시겠습니까?\n\n설치 폴더: {dir ?? "(알 수 없음)"}\n\n이 폴더의 게임 파일이 모두 삭제됩니다.", $"{Title} 제거", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
 
         try
         {
@@ -678,20 +677,20 @@ public sealed class MainForm : Form
         }
         catch (Exception ex)
         {
-            MessageBox.Show($"일부 파일을 지우지 못했습니다(게임이 실행 중일 수 있음):\n{ex.Message}", title, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            MessageBox.Show($"일부 파일을 지우지 못했습니다(게임이 실행 중일 수 있음):\n{ex.Message}", Title, MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
 
-        Installer.RemoveShortcuts(title);
+        Installer.RemoveShortcuts(Title);
         AppRegistration.Unregister();
         LauncherState.Delete();
 
-        MessageBox.Show($"{title} 제거가 완료되었습니다.", title, MessageBoxButtons.OK, MessageBoxIcon.Information);
+        MessageBox.Show($"{Title} 제거가 완료되었습니다.", Title, MessageBoxButtons.OK, MessageBoxIcon.Information);
         // The launcher schedules its own deletion last, after the shortcuts, the registration and
         // the saved state are already gone.
         Installer.ScheduleSelfDelete();
     }
 
-    private static string LauncherLogPath => System.IO.Path.Combine(Installer.AppDir, "launcher.log");
+    private static string LauncherLogPath => Path.Combine(Installer.AppDir, "launcher.log");
 
     /// <summary>Appends one failure (with full exception, including inner) to the launcher log.
     /// Best-effort: never throws. Deletes the log when it grows large.</summary>
@@ -699,12 +698,12 @@ public sealed class MainForm : Form
     {
         try
         {
-            System.IO.Directory.CreateDirectory(Installer.AppDir);
-            var fi = new System.IO.FileInfo(LauncherLogPath);
+            Directory.CreateDirectory(Installer.AppDir);
+            var fi = new FileInfo(LauncherLogPath);
             // Once the log is larger than 1 MiB (1,048,576 bytes) it is deleted, not trimmed, so
             // earlier entries are lost.
             if (fi.Exists && fi.Length > 1_048_576) fi.Delete();
-            System.IO.File.AppendAllText(
+            File.AppendAllText(
                 LauncherLogPath,
                 $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {context}{Environment.NewLine}{ex}{Environment.NewLine}{Environment.NewLine}");
         }
