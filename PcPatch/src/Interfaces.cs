@@ -1,20 +1,20 @@
 namespace PcPatch;
 
-/// <summary>S3 — recupero degli item (chunk/anchor/firme) da una sorgente (HTTP ◆/catena/mirror).</summary>
+/// <summary>Recupero degli item (chunk/anchor/firme) da una sorgente (HTTP/catena/mirror).</summary>
 public interface IPatchSource : IDisposable
 {
     /// <summary>
     /// Returns null when the source cannot be reached, so callers must treat null as unreachable
     /// rather than empty; maxBytes caps how much is read for small items and signatures.
     /// </summary>
-    Task<byte[]?> GetSmallAsync(string key, int maxBytes, CancellationToken ct);   // ◆ / firme; null = irraggiungibile
+    Task<byte[]?> GetSmallAsync(string key, int maxBytes, CancellationToken ct);   // firme; null = irraggiungibile
     /// <summary>
     /// Throws if the source is unreachable instead of signalling with a return value.
     /// </summary>
-    Task DownloadAsync(string key, string destFile, long expectedSize, Action<int>? onChunk, CancellationToken ct); // BigJson; throw se irraggiungibile
+    Task DownloadAsync(string key, string destFile, long expectedSize, Action<int>? onChunk, CancellationToken ct); // throw se irraggiungibile
 }
 
-/// <summary>S10 — store del repo aggregatore (filesystem SSD o S3/MinIO).</summary>
+/// <summary>Store del repo aggregatore (filesystem SSD o S3/MinIO).</summary>
 public interface IRepoStore
 {
     Task<byte[]?> GetAsync(string key, CancellationToken ct);
